@@ -155,6 +155,7 @@ namespace Solredex.CC.TransferHelper
                                 };
                                 SendTransfer.SendiMRequestInfo(0x42, item.RemotePoint, transferModel);
                                 item.CurrentReceiver++;
+                                lock (m_TransferInfoList)
                                 m_TransferInfoList.Add(new TransferInfo()
                                 {
                                     RemotePoint = item.RemotePoint,
@@ -185,11 +186,12 @@ namespace Solredex.CC.TransferHelper
             {
                 try
                 {
+                    lock (m_TransferInfoList)
                     foreach (TransferInfo item in m_TransferInfoList)
                     {
                         TimeSpan ts = new TimeSpan();
                         ts = System.DateTime.Now - item.SendDateTime;
-                        if (ts.Seconds > 5)//超过发送时间)
+                        if (ts.TotalSeconds > 5)//超过发送时间)
                         {
                             //再次发送
                             SendTransfer.SendiMRequestInfo(0x42, item.RemotePoint, item.Transfer);
@@ -224,6 +226,7 @@ namespace Solredex.CC.TransferHelper
                 if (file.Value != null)
                 {
                     byte[] tem = new byte[file_SubcontractSize];
+                    file.Value.Seek(FileNumber * file_SubcontractSize, SeekOrigin.Begin);
                     file.Value.Read(tem, 0, file_SubcontractSize);
                     Buffer.BlockCopy(tem, 0, FileByte, 0, Solredex.CC.DigitalHelper.DigitalConvert.ToInt((file.Value.Length - Seeking < file_SubcontractSize ? file.Value.Length - Seeking : file_SubcontractSize),0));
                 }

@@ -124,9 +124,11 @@ namespace Solredex.CC.Tests
         public void QueuedFileGoesOutInFragmentsUntilStopped()
         {
             byte[] content = QueueFile(2 * FileTransfer.file_SubcontractSize + 100);
+            byte[] resumed = QueueFile(3 * FileTransfer.file_SubcontractSize + 50);
+            FileTransfer.LileTransferList[1].CurrentReceiver = 1; //续传: 从第 1 个包开始
             FileTransfer.Start();
 
-            for (int number = 0; number < 3; number++)
+            void AssertFragment(byte[] file, int number)
             {
                 Packet packet = Receive();
                 Assert.Equal(0x42, packet.FragmentID);
@@ -134,8 +136,13 @@ namespace Solredex.CC.Tests
                 Assert.Equal(number, fragment.FileNumber);
                 byte[] expected = new byte[FileTransfer.file_SubcontractSize];
                 int offset = number * FileTransfer.file_SubcontractSize;
-                Array.Copy(content, offset, expected, 0, Math.Min(expected.Length, content.Length - offset));
+                Array.Copy(file, offset, expected, 0, Math.Min(expected.Length, file.Length - offset));
                 Assert.Equal(expected, fragment.FileByte);
+            }
+            for (int number = 0; number < 3; number++)
+            {
+                AssertFragment(content, number);
+                AssertFragment(resumed, number + 1);
             }
 
             Thread thread = FileTransfer.m_SendThread;
