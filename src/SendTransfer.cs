@@ -32,7 +32,7 @@ namespace Solredex.CC.TransferHelper
             //发送数据
             using (MemoryStream RequestData = new MemoryStream())
             {
-                ((Solredex.CC.Protocol.BasicFamily)request).Serialize(RequestData, 0);
+                request.Serialize(RequestData, 0);
                 Solredex.CC.AppStaticHelper.AppStaticData.NetWorkServer.Send(RequestData.ToArray(), FriedCarte.RemotePoint);
             }
         }
@@ -56,7 +56,7 @@ namespace Solredex.CC.TransferHelper
             //发送数据
             using (MemoryStream RequestData = new MemoryStream())
             {
-                ((Solredex.CC.Protocol.BasicFamily)request).Serialize(RequestData, 0);
+                request.Serialize(RequestData, 0);
                 Solredex.CC.AppStaticHelper.AppStaticData.NetWorkServer.Send(RequestData.ToArray(), FriedCarte.RemotePoint);
             }
         }
@@ -80,7 +80,7 @@ namespace Solredex.CC.TransferHelper
             //发送数据
             using (MemoryStream RequestData = new MemoryStream())
             {
-                ((Solredex.CC.Protocol.BasicFamily)request).Serialize(RequestData, 0);
+                request.Serialize(RequestData, 0);
                 Solredex.CC.AppStaticHelper.AppStaticData.NetWorkServer.Send(RequestData.ToArray(), remotePoint);
             }
         }
@@ -320,7 +320,7 @@ namespace Solredex.CC.TransferHelper
     /// 文件传输
     /// </summary>
     [Serializable]
-    public class TransferModel : System.Object
+    public class TransferModel
     {
         /// <summary>
         /// ID
