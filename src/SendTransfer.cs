@@ -168,9 +168,8 @@ namespace Solredex.CC.TransferHelper
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
-                    string error = ex.Message;
                 }
                 System.Threading.Thread.Sleep(50);
             }
@@ -189,8 +188,7 @@ namespace Solredex.CC.TransferHelper
                     lock (m_TransferInfoList)
                     foreach (TransferInfo item in m_TransferInfoList)
                     {
-                        TimeSpan ts = new TimeSpan();
-                        ts = System.DateTime.Now - item.SendDateTime;
+                        TimeSpan ts = System.DateTime.Now - item.SendDateTime;
                         if (ts.TotalSeconds > 5)//超过发送时间)
                         {
                             //再次发送
@@ -231,9 +229,8 @@ namespace Solredex.CC.TransferHelper
                     Buffer.BlockCopy(tem, 0, FileByte, 0, Solredex.CC.DigitalHelper.DigitalConvert.ToInt((file.Value.Length - Seeking < file_SubcontractSize ? file.Value.Length - Seeking : file_SubcontractSize),0));
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string error = ex.Message;
             }
             return FileByte;
         }
