@@ -41,7 +41,7 @@ namespace Solredex.CC
                 using (FileStream file = File.OpenRead(args[5]))
                 {
                     Solredex.CC.TransferHelper.FileTransfer.FileFileStream.Add(new KeyValuePair<string, FileStream>(fileTransferModel.ID, file));
-                    Solredex.CC.TransferHelper.FileTransfer.LileTransferList.Add(fileTransferModel);
+                    Solredex.CC.TransferHelper.FileTransfer.FileTransferList.Add(fileTransferModel);
                     Solredex.CC.TransferHelper.FileTransfer.Start();
                     //等待文件的每个包发送完
                     while (fileTransferModel.CurrentReceiver * Solredex.CC.TransferHelper.FileTransfer.file_SubcontractSize < file.Length)
@@ -49,7 +49,7 @@ namespace Solredex.CC
                         System.Threading.Thread.Sleep(50);
                     }
                     fileTransferModel.IsSend = false;
-                    Solredex.CC.TransferHelper.FileTransfer.LileTransferList.Remove(fileTransferModel);
+                    Solredex.CC.TransferHelper.FileTransfer.FileTransferList.Remove(fileTransferModel);
                     Solredex.CC.TransferHelper.FileTransfer.Stop();
                 }
             }

@@ -97,7 +97,7 @@ namespace Solredex.CC.TransferHelper
         public static int file_SubcontractSize = 760;
         public static System.Threading.Thread m_SendThread = null;
         public static System.Threading.Thread m_AgainThread = null;
-        private static List<Solredex.CC.ChatModel.FileTransferModel> lileTransferList = new List<Solredex.CC.ChatModel.FileTransferModel>();
+        private static List<Solredex.CC.ChatModel.FileTransferModel> fileTransferList = new List<Solredex.CC.ChatModel.FileTransferModel>();
         private static List<TransferInfo> m_transferInfoList = new List<TransferInfo>();
         private static List<KeyValuePair<String, System.IO.FileStream>> fileFileStream = new List<KeyValuePair<string, FileStream>>();
 
@@ -105,10 +105,10 @@ namespace Solredex.CC.TransferHelper
         /// <summary>
         /// 文件传输集合
         /// </summary>
-        public static List<Solredex.CC.ChatModel.FileTransferModel> LileTransferList
+        public static List<Solredex.CC.ChatModel.FileTransferModel> FileTransferList
         {
-            get { return lileTransferList; }
-            set { lileTransferList = value; }
+            get { return fileTransferList; }
+            set { fileTransferList = value; }
         }
 
         /// <summary>
@@ -143,7 +143,7 @@ namespace Solredex.CC.TransferHelper
                 {
                     if (m_TransferInfoList.Count < 30)
                     {
-                        foreach (var item in LileTransferList)
+                        foreach (var item in FileTransferList)
                         {
                             if (item.IsSend)
                             {
@@ -259,7 +259,7 @@ namespace Solredex.CC.TransferHelper
         /// </summary>
         public static void Stop()
         {
-            if (m_SendThread != null && LileTransferList.Count == 0)
+            if (m_SendThread != null && FileTransferList.Count == 0)
             {
                 m_SendThread.Abort();
                 m_SendThread = null;

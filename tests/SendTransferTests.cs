@@ -34,7 +34,7 @@ namespace Solredex.CC.Tests
 
         public void Dispose()
         {
-            FileTransfer.LileTransferList.Clear();
+            FileTransfer.FileTransferList.Clear();
             FileTransfer.Stop();
             FileTransfer.m_TransferInfoList.Clear();
             FileTransfer.FileFileStream.ForEach(m => m.Value.Dispose());
@@ -79,7 +79,7 @@ namespace Solredex.CC.Tests
             File.WriteAllBytes(path, content);
             FileTransferModel model = new FileTransferModel() { ID = path, IsSend = true, RemotePoint = Target };
             FileTransfer.FileFileStream.Add(new KeyValuePair<string, FileStream>(model.ID, File.OpenRead(path)));
-            FileTransfer.LileTransferList.Add(model);
+            FileTransfer.FileTransferList.Add(model);
             return content;
         }
 
@@ -125,7 +125,7 @@ namespace Solredex.CC.Tests
         {
             byte[] content = QueueFile(2 * FileTransfer.file_SubcontractSize + 100);
             byte[] resumed = QueueFile(3 * FileTransfer.file_SubcontractSize + 50);
-            FileTransfer.LileTransferList[1].CurrentReceiver = 1; //续传: 从第 1 个包开始
+            FileTransfer.FileTransferList[1].CurrentReceiver = 1; //续传: 从第 1 个包开始
             FileTransfer.Start();
 
             void AssertFragment(byte[] file, int number)
@@ -148,7 +148,7 @@ namespace Solredex.CC.Tests
             Thread thread = FileTransfer.m_SendThread;
             FileTransfer.Stop();
             Assert.True(thread.IsAlive);
-            FileTransfer.LileTransferList.Clear();
+            FileTransfer.FileTransferList.Clear();
             FileTransfer.Stop();
             Assert.Null(FileTransfer.m_SendThread);
             Assert.True(thread.Join(5000));
@@ -171,7 +171,7 @@ namespace Solredex.CC.Tests
             Assert.True(WaitFor(() => FileTransfer.m_TransferInfoList.Count >= 30));
             Thread.Sleep(500);
             Assert.Equal(30, FileTransfer.m_TransferInfoList.Count);
-            Assert.Equal(29, FileTransfer.LileTransferList[0].CurrentReceiver);
+            Assert.Equal(29, FileTransfer.FileTransferList[0].CurrentReceiver);
             Assert.True(WaitFor(() => old.SendCount > 1));
             Assert.Equal(1, FileTransfer.m_TransferInfoList.Count(m => m.SendCount > 1));
         }
