@@ -244,12 +244,12 @@ namespace Solredex.CC.TransferHelper
             {
                 m_SendThread = new System.Threading.Thread(StartSendThread);
                 m_SendThread.IsBackground = true;
-                m_SendThread.Name = "SendFile_" + Math.Round(Convert.ToDouble(System.DateTime.Now.Ticks)).ToString();
+                m_SendThread.Name = "SendFile_" + System.DateTime.Now.Ticks.ToString();
                 m_SendThread.Start();
 
                 m_AgainThread = new System.Threading.Thread(AgainSendThread);
                 m_AgainThread.IsBackground = true;
-                m_AgainThread.Name = "m_AgainSend_" + Math.Round(Convert.ToDouble(System.DateTime.Now.Ticks)).ToString();
+                m_AgainThread.Name = "m_AgainSend_" + System.DateTime.Now.Ticks.ToString();
                 m_AgainThread.Start();
             }
         }
