@@ -151,7 +151,7 @@ namespace Solredex.CC.TransferHelper
                                 {
                                     Id = item.ID,
                                     FileNumber = item.CurrentReceiver,
-                                    FileByte = GetTransferModel(item,item.CurrentReceiver),
+                                    FileByte = GetFileByte(item,item.CurrentReceiver),
                                 };
                                 SendTransfer.SendiMRequestInfo(0x42, item.RemotePoint, transferModel);
                                 item.CurrentReceiver++;
@@ -214,7 +214,7 @@ namespace Solredex.CC.TransferHelper
         /// <param name="fileTransferModel">传输模型</param>
         /// <param name="FileNumber">发送文件编号(文件偏移量 = FileNumber * file_SubcontractSize)</param>
         /// <returns></returns>
-        private static byte[] GetTransferModel(Solredex.CC.ChatModel.FileTransferModel fileTransferModel, long FileNumber)
+        private static byte[] GetFileByte(Solredex.CC.ChatModel.FileTransferModel fileTransferModel, long FileNumber)
         {
             byte[] FileByte = new byte[file_SubcontractSize];
             try
