@@ -298,7 +298,7 @@ namespace Solredex.CC.TransferHelper
         }
 
         /// <summary>
-        /// 已经次发送
+        /// 已发送次数
         /// </summary>
         public int SendCount
         {
